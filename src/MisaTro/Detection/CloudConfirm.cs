@@ -48,7 +48,7 @@ namespace MisaTro.Detection
         /// Returns null when disabled, on a non-success status, timeout or bad JSON, so callers
         /// keep the local verdict (fail-open).
         /// </summary>
-        public (bool malicious, string family)? Confirm(string md5Hex)
+        public (bool Malware, string Family)? Confirm(string md5Hex)
         {
             if (!Enabled) return null;
             // The lock covers only cache access; the HTTP call runs outside it, so two threads may
