@@ -4,6 +4,7 @@
  * the host evaluates (a pushed event) and every reply body is written to standard output as a line.
  * Built as libsciter.dll.so, with libuser32.dll.so a link to the same library (see Makefile). */
 #include <pthread.h>
+#include <stdarg.h>
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
@@ -51,11 +52,16 @@ static uint16_t *to_utf16(const unsigned char *s)
     return out;
 }
 
-static void write_line(FILE *f, const char *prefix, const char *text)
+/* Writes one line under the lock, so that lines from several threads do not interleave. */
+static void write_line(FILE *f, const char *format, ...)
 {
+    va_list args;
+    va_start(args, format);
     pthread_mutex_lock(&out_lock);
-    fprintf(f, "%s%s\n", prefix, text);
+    vfprintf(f, format, args);
+    fputc('\n', f);
     fflush(f);
+    va_end(args);
     pthread_mutex_unlock(&out_lock);
 }
 
@@ -63,14 +69,9 @@ static void write_line(FILE *f, const char *prefix, const char *text)
 
 static int DataReadyAsync(void *hwnd, const uint16_t *uri, const char *data, unsigned len, void *request_id)
 {
-    char *u = to_utf8(uri, -1), *body = malloc(len + 1);
-    memcpy(body, data, len);
-    body[len] = 0;
-    size_t n = strlen(u) + 10;
-    char *prefix = malloc(n);
-    snprintf(prefix, n, "reply %s: ", u);
-    write_line(stdout, prefix, body);
-    free(prefix); free(body); free(u);
+    char *u = to_utf8(uri, -1);
+    write_line(stdout, "reply %s: %.*s", u, (int)len, data);
+    free(u);
     return 1;
 }
 
@@ -91,7 +92,7 @@ static void SetCallback(void *hwnd, callback_fn cb, void *param)
 static int Eval(void *hwnd, const uint16_t *script, unsigned len, void *result)
 {
     char *s = to_utf8(script, len);
-    write_line(stdout, "", s);
+    write_line(stdout, "%s", s);
     free(s);
     return 1;
 }
@@ -152,7 +153,7 @@ int SystemParametersInfo(unsigned action, unsigned param, struct rect *work, uns
 int MessageBox(void *hwnd, const uint16_t *text, const uint16_t *caption, unsigned type)
 {
     char *t = to_utf8(text, -1);
-    write_line(stderr, "", t);
+    write_line(stderr, "%s", t);
     free(t);
     return 1;
 }

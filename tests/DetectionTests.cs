@@ -8,9 +8,10 @@ public class MisaTroDetectorTests
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("misatro-db-").FullName;
 
+    private string P(string name) => Path.Combine(_dir, name);
+
     private MisaTroDetector Open(params byte[][] daily)
     {
-        string P(string name) => Path.Combine(_dir, name);
         DbFiles.Bloom(P("daily"), daily);
         DbFiles.Bloom(P("weekly"), DbFiles.Md5("listed file"));
         DbFiles.Bloom(P("archive"));
@@ -23,7 +24,7 @@ public class MisaTroDetectorTests
     public void ListedGenericAndUnlistedHashes()
     {
         using var det = Open(DbFiles.Md5("listed file"), DbFiles.Md5("a"), DbFiles.Md5("b"), DbFiles.Md5("generic"));
-        var file = Path.Combine(_dir, "sample");
+        var file = P("sample");
         File.WriteAllText(file, "listed file");
 
         var listed = det.CheckFile(file);
@@ -51,9 +52,8 @@ public class MisaTroDetectorTests
             Assert.Throws<ArgumentException>(() => det.CheckHex("44d88612"));
             Assert.Throws<ArgumentException>(() => det.Check(new byte[15]));
         }
-        File.WriteAllBytes(Path.Combine(_dir, "daily"), new byte[64]);
-        Assert.Throws<InvalidDataException>(() => new MisaTroDetector(Path.Combine(_dir, "daily"),
-            Path.Combine(_dir, "weekly"), Path.Combine(_dir, "archive"), Path.Combine(_dir, "meta")));
+        File.WriteAllBytes(P("daily"), new byte[64]);
+        Assert.Throws<InvalidDataException>(() => new MisaTroDetector(P("daily"), P("weekly"), P("archive"), P("meta")));
     }
 }
 
