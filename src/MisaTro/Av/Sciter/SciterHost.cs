@@ -87,7 +87,7 @@ internal static class SciterHost
         try
         {
             int code = Marshal.ReadInt32(pns, 0);
-            if (code != 1) return 0; // SC_LOAD_DATA = 1 only
+            if (code != SC_LOAD_DATA) return 0;
             nint uriPtr = Marshal.ReadIntPtr(pns, 16);
             string? uri = uriPtr == IntPtr.Zero ? null : Marshal.PtrToStringUni(uriPtr);
             if (string.IsNullOrEmpty(uri) || uri.IndexOf("tqcall:", StringComparison.OrdinalIgnoreCase) < 0)
@@ -101,7 +101,7 @@ internal static class SciterHost
             {
                 RunCall(capturedUri, requestId);
             });
-            return 2; // LOAD_DELAYED — we'll deliver via SciterDataReady
+            return LOAD_DELAYED; // we'll deliver via SciterDataReady
         }
         catch { return 0; }
     }
