@@ -207,7 +207,7 @@ namespace MisaTro.Detection
             uint magic = _acc.ReadUInt32(0);
             if (magic != MagicTqpk)
                 throw new InvalidDataException($"Bad packed metadata magic in {path}: 0x{magic:X8}");
-            uint ver = _acc.ReadUInt32(4);
+            // ver at 4
             RowCount = (long)_acc.ReadUInt64(8);
             FamilyCount = (long)_acc.ReadUInt64(16);
             _md5Bytes = _acc.ReadByte(24);

@@ -96,12 +96,11 @@ public sealed class ScanController
                 return "";
             case "scanpreset":
             {
-                string? path = null;
                 // With no argument the preset is quick. Any value other than full also scans the
                 // quick roots.
                 string preset = args.Length > 0 ? args[0] : "quick";
-            StartScan(path, preset);
-            return "";
+                StartScan(null, preset);
+                return "";
             }
             case "scanpath":
                 // A scanpath call with no argument starts no scan and sends no event.

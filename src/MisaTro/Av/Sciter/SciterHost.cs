@@ -96,10 +96,9 @@ internal static class SciterHost
             // Fixed offset = requestId.
             nint requestId = Marshal.ReadIntPtr(pns, 40);
 
-            string capturedUri = uri;
             ThreadPool.QueueUserWorkItem(_ =>
             {
-                RunCall(capturedUri, requestId);
+                RunCall(uri, requestId);
             });
             return LOAD_DELAYED; // we'll deliver via SciterDataReady
         }
