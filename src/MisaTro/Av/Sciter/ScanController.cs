@@ -144,7 +144,7 @@ public sealed class ScanController
     /// </summary>
     private static List<string> ResolveRoots(string? path, string? preset)
     {
-        string Home(Environment.SpecialFolder s) => Environment.GetFolderPath(s);
+        string FolderPath(Environment.SpecialFolder s) => Environment.GetFolderPath(s);
         var r = new List<string>();
         if (!string.IsNullOrWhiteSpace(path))
         {
@@ -159,8 +159,8 @@ public sealed class ScanController
         }
         else // quick: Downloads + Desktop + Temp
         {
-            Add(Path.Combine(Home(Environment.SpecialFolder.UserProfile), "Downloads"), r);
-            Add(Home(Environment.SpecialFolder.Desktop), r);
+            Add(Path.Combine(FolderPath(Environment.SpecialFolder.UserProfile), "Downloads"), r);
+            Add(FolderPath(Environment.SpecialFolder.Desktop), r);
             Add(Path.GetTempPath(), r);
         }
         return r;

@@ -190,7 +190,7 @@ internal static class SciterHost
         _dataReadyAsync = Get<FnDataReadyAsync>(api, 3);
 
         // These window flags match the names in the trailing comment, in order.
-        const uint WPF = 0x2 | 0x4 | 0x10 | 0x80 | 0x200 | 0x400; // titlebar|resizeable|controls|main|enable_debug|owns_vm
+        const uint WindowFlags = 0x2 | 0x4 | 0x10 | 0x80 | 0x200 | 0x400; // titlebar|resizeable|controls|main|enable_debug|owns_vm
         // Scale the default size by the system DPI.
         double scale = 1.0;
         // System DPI is trusted only between 72 and 480. For example, 144 DPI gives a scale of 1.5
@@ -212,7 +212,7 @@ internal static class SciterHost
             }
         }
         catch { }
-        _hwnd = createWindow(WPF, ref frame, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero);
+        _hwnd = createWindow(WindowFlags, ref frame, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero);
         Diag("createWindow -> hwnd=0x" + _hwnd.ToString("X") + $" frame={frame.left},{frame.top},{frame.right},{frame.bottom}");
         if (_hwnd == IntPtr.Zero) { MsgBox("SciterCreateWindow failed."); return 2; }
         SetWindowText(_hwnd, "MisaTro AV — In-House (Sciter)");
