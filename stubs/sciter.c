@@ -2,6 +2,8 @@
  * It lets SciterHost run unchanged. Each line read from standard input is a request the page would
  * send (tqcall:method?args=[...]), handed to the kept callback as SC_LOAD_DATA; every script that
  * the host evaluates (a pushed event) and every reply body is written to standard output as a line.
+ * As in Sciter, script may be evaluated only on the thread that created the window; a call from
+ * another thread is refused and reported on standard output.
  * Built as libsciter.dll.so, with libuser32.dll.so a link to the same library (see Makefile). */
 #include <pthread.h>
 #include <stdarg.h>
@@ -17,6 +19,7 @@ static pthread_mutex_t out_lock = PTHREAD_MUTEX_INITIALIZER;
 static callback_fn kept_callback;
 static void *kept_param;
 static int window_handle;
+static pthread_t window_thread;
 static uintptr_t requests;
 
 /* UTF-16 (as the host marshals LPWStr) to UTF-8; n < 0 means up to the terminating zero. */
@@ -91,14 +94,23 @@ static void SetCallback(void *hwnd, callback_fn cb, void *param)
 
 static int Eval(void *hwnd, const uint16_t *script, unsigned len, void *result)
 {
+    if (!pthread_equal(pthread_self(), window_thread)) {
+        write_line(stdout, "eval refused: not on the window thread");
+        return 0;
+    }
     char *s = to_utf8(script, len);
     write_line(stdout, "%s", s);
     free(s);
     return 1;
 }
 
+static void *read_input(void *unused);
+
 static void *CreateWindow(unsigned flags, void *frame, void *delegate, void *delegate_param, void *parent)
 {
+    pthread_t reader;
+    window_thread = pthread_self();
+    pthread_create(&reader, NULL, read_input, NULL);
     return &window_handle;
 }
 
@@ -114,27 +126,72 @@ void *SciterAPI(void) { return &api; }
 struct msg { void *hwnd; unsigned message; intptr_t wparam, lparam; unsigned time; int x, y; };
 struct rect { int left, top, right, bottom; };
 
-/* One input line is one request; the end of input ends the loop as WM_QUIT would. */
-int GetMessage(struct msg *m, void *hwnd, unsigned min, unsigned max)
+/* The window thread's message queue: posted messages, and the input lines that the reader thread
+ * queues as requests. The end of input ends the loop as WM_QUIT would. */
+struct queued { struct queued *next; struct msg m; char *line; int quit; };
+static pthread_mutex_t queue_lock = PTHREAD_MUTEX_INITIALIZER;
+static pthread_cond_t queue_ready = PTHREAD_COND_INITIALIZER;
+static struct queued *head, **tail = &head;
+
+static void enqueue(struct queued *q)
+{
+    pthread_mutex_lock(&queue_lock);
+    *tail = q;
+    tail = &q->next;
+    pthread_cond_signal(&queue_ready);
+    pthread_mutex_unlock(&queue_lock);
+}
+
+static void *read_input(void *unused)
 {
     char *line = NULL;
     size_t cap = 0;
-    ssize_t n = getline(&line, &cap, stdin);
-    memset(m, 0, sizeof *m);
-    if (n < 0) { free(line); return 0; }
-    while (n > 0 && (line[n - 1] == '\n' || line[n - 1] == '\r')) line[--n] = 0;
-    uint16_t *uri = to_utf16((unsigned char *)line);
-    /* The SC_LOAD_DATA notification as SciterHost reads it: code at 0, uri at 16, requestId at 40. */
-    union { unsigned char bytes[64]; void *align; } notification = { 0 };
-    unsigned code = 1;
-    void *request_id = (void *)++requests;
-    memcpy(notification.bytes, &code, sizeof code);
-    memcpy(notification.bytes + 16, &uri, sizeof uri);
-    memcpy(notification.bytes + 40, &request_id, sizeof request_id);
-    if (kept_callback) kept_callback(notification.bytes, kept_param);
-    free(uri);
+    ssize_t n;
+    while ((n = getline(&line, &cap, stdin)) >= 0) {
+        while (n > 0 && (line[n - 1] == '\n' || line[n - 1] == '\r')) line[--n] = 0;
+        struct queued *q = calloc(1, sizeof *q);
+        q->line = strdup(line);
+        enqueue(q);
+    }
     free(line);
+    struct queued *q = calloc(1, sizeof *q);
+    q->quit = 1;
+    enqueue(q);
+    return NULL;
+}
+
+int PostMessage(void *hwnd, unsigned message, intptr_t wparam, intptr_t lparam)
+{
+    struct queued *q = calloc(1, sizeof *q);
+    q->m = (struct msg){ .hwnd = hwnd, .message = message, .wparam = wparam, .lparam = lparam };
+    enqueue(q);
     return 1;
+}
+
+int GetMessage(struct msg *m, void *hwnd, unsigned min, unsigned max)
+{
+    pthread_mutex_lock(&queue_lock);
+    while (!head) pthread_cond_wait(&queue_ready, &queue_lock);
+    struct queued *q = head;
+    if (!(head = q->next)) tail = &head;
+    pthread_mutex_unlock(&queue_lock);
+    *m = q->m;
+    int quit = q->quit;
+    if (q->line) {
+        uint16_t *uri = to_utf16((unsigned char *)q->line);
+        /* The SC_LOAD_DATA notification as SciterHost reads it: code at 0, uri at 16, requestId at 40. */
+        union { unsigned char bytes[64]; void *align; } notification = { 0 };
+        unsigned code = 1;
+        void *request_id = (void *)++requests;
+        memcpy(notification.bytes, &code, sizeof code);
+        memcpy(notification.bytes + 16, &uri, sizeof uri);
+        memcpy(notification.bytes + 40, &request_id, sizeof request_id);
+        if (kept_callback) kept_callback(notification.bytes, kept_param);
+        free(uri);
+        free(q->line);
+    }
+    free(q);
+    return !quit;
 }
 
 int TranslateMessage(struct msg *m) { return 0; }

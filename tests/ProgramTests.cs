@@ -30,6 +30,8 @@ public class ProgramTests
                 var read = p.StandardOutput.ReadLineAsync();
                 Assert.True(read.Wait(TimeSpan.FromSeconds(120)), "nothing came for " + text);
                 lines.Add(read.Result ?? throw new EndOfStreamException("no " + text));
+                // Events must be evaluated on the window's thread, which the stand-in checks.
+                Assert.DoesNotContain("eval refused", lines[^1]);
             }
             lines.Remove(line);
             return line;

@@ -2,6 +2,7 @@
 // requests (SC_LOAD_DATA; uri at 16, requestId at 40) from ScanController,
 // and run the Win32 loop.
 
+using System.Collections.Concurrent;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.Json;
@@ -45,6 +46,7 @@ internal static class SciterHost
     [DllImport("user32.dll")] private static extern bool GetMessage(out MSG msg, nint hwnd, uint min, uint max);
     [DllImport("user32.dll")] private static extern bool TranslateMessage(ref MSG msg);
     [DllImport("user32.dll")] private static extern nint DispatchMessage(ref MSG msg);
+    [DllImport("user32.dll")] private static extern bool PostMessage(nint hwnd, uint msg, nint wParam, nint lParam);
     [DllImport("user32.dll", CharSet = CharSet.Unicode)] private static extern bool SetWindowText(nint hwnd, string text);
     [DllImport("user32.dll")] private static extern bool ShowWindow(nint hwnd, int cmd);
     [DllImport("user32.dll")] private static extern bool UpdateWindow(nint hwnd);
@@ -57,6 +59,7 @@ internal static class SciterHost
 
     private const uint SC_LOAD_DATA = 1;   // SCITER_NOTIFICATION: pre-download, asks us for data
     private const uint LOAD_DELAYED = 2;   // SC_LOAD_DATA reply: data follows via SciterDataReady
+    private const uint WM_APP_PUSH = 0x8000 + 1; // WM_APP + 1: queued pushes wait for the window thread
 
     private static void Diag(string s)
     {
@@ -69,6 +72,7 @@ internal static class SciterHost
     }
 
     private static FnEval? _eval;
+    private static readonly ConcurrentQueue<string> _pushes = new();
     private static FnDataReadyAsync? _dataReadyAsync;
     /// <summary>
     /// Sciter keeps only a raw pointer to this callback, so the delegate must stay referenced here
@@ -238,6 +242,12 @@ internal static class SciterHost
         while (GetMessage(out var m, IntPtr.Zero, 0, 0))
         {
             if (msgCount++ < 3) Diag("msg #" + msgCount + " = 0x" + m.message.ToString("X"));
+            if (m.message == WM_APP_PUSH)
+            {
+                // Pushed scripts are evaluated here, on the thread that owns the window's script VM.
+                while (_pushes.TryDequeue(out var script)) _eval!(_hwnd, script, (uint)script.Length, IntPtr.Zero);
+                continue;
+            }
             TranslateMessage(ref m);
             DispatchMessage(ref m);
         }
@@ -251,9 +261,10 @@ internal static class SciterHost
         {
             if (_hwnd == IntPtr.Zero || _eval == null || string.IsNullOrEmpty(json)) return;
             string script = "window.__tqPush && window.__tqPush(" + json + ")";
-            // Script is evaluated from worker threads too. __tqPush is guarded so events sent
-            // before the page defines it are dropped quietly.
-            _eval(_hwnd, script, (uint)script.Length, IntPtr.Zero);
+            // Pushes come from worker threads, so the script is queued for the window thread's
+            // loop. __tqPush is guarded so events sent before the page defines it are dropped quietly.
+            _pushes.Enqueue(script);
+            PostMessage(_hwnd, WM_APP_PUSH, IntPtr.Zero, IntPtr.Zero);
         }
         catch { /* never let a push fault an uninstrumented native app */ }
     }
