@@ -32,10 +32,15 @@ namespace MisaTro.Detection
 
         public MisaTroDetector(string dailyPath, string weeklyPath, string archivePath, string metadataPath)
         {
-            _daily = new BloomFile(dailyPath);
-            _weekly = new BloomFile(weeklyPath);
-            _archive = new BloomFile(archivePath);
-            _metadata = new PackedMetadata(metadataPath);
+            // A file that fails to open closes the ones opened before it.
+            try
+            {
+                _daily = new BloomFile(dailyPath);
+                _weekly = new BloomFile(weeklyPath);
+                _archive = new BloomFile(archivePath);
+                _metadata = new PackedMetadata(metadataPath);
+            }
+            catch { Dispose(); throw; }
         }
 
         /// <summary>Check a 16-byte MD5 digest directly.</summary>
@@ -120,27 +125,32 @@ namespace MisaTro.Detection
 
         public unsafe BloomFile(string path)
         {
-            if (!File.Exists(path)) throw new FileNotFoundException(path);
-            _mmf = MemoryMappedFile.CreateFromFile(path, FileMode.Open, null, 0, MemoryMappedFileAccess.Read);
-            _acc = _mmf.CreateViewAccessor(0, 0, MemoryMappedFileAccess.Read);
+            // A bad file is unmapped before the error leaves.
+            try
+            {
+                if (!File.Exists(path)) throw new FileNotFoundException(path);
+                _mmf = MemoryMappedFile.CreateFromFile(path, FileMode.Open, null, 0, MemoryMappedFileAccess.Read);
+                _acc = _mmf.CreateViewAccessor(0, 0, MemoryMappedFileAccess.Read);
 
-            uint magic = _acc.ReadUInt32(0);
-            if (magic != MagicTqbf)
-                throw new InvalidDataException($"Bad bloom magic in {path}: 0x{magic:X8}");
-            // ver at 4
-            ItemCount = (long)_acc.ReadUInt64(8);
-            BitmapBits = (long)_acc.ReadUInt64(16);
-            K = _acc.ReadByte(24);
+                uint magic = _acc.ReadUInt32(0);
+                if (magic != MagicTqbf)
+                    throw new InvalidDataException($"Bad bloom magic in {path}: 0x{magic:X8}");
+                // ver at 4
+                ItemCount = (long)_acc.ReadUInt64(8);
+                BitmapBits = (long)_acc.ReadUInt64(16);
+                K = _acc.ReadByte(24);
 
-            if (BitmapBits <= 0 || K <= 0)
-                throw new InvalidDataException("Bad bloom header in " + path);
+                if (BitmapBits <= 0 || K <= 0)
+                    throw new InvalidDataException("Bad bloom header in " + path);
 
-            byte* p = null;
-            _acc.SafeMemoryMappedViewHandle.AcquirePointer(ref p);
-            _ptrAcquired = true;
-            // The pointer stays acquired until Dispose; PointerOffset corrects for the view
-            // starting at an aligned page rather than at byte 0.
-            _bitmap = p + _acc.PointerOffset + HeaderSize;
+                byte* p = null;
+                _acc.SafeMemoryMappedViewHandle.AcquirePointer(ref p);
+                _ptrAcquired = true;
+                // The pointer stays acquired until Dispose; PointerOffset corrects for the view
+                // starting at an aligned page rather than at byte 0.
+                _bitmap = p + _acc.PointerOffset + HeaderSize;
+            }
+            catch { Dispose(); throw; }
         }
 
         public unsafe bool Contains(byte[] md5)
@@ -200,53 +210,58 @@ namespace MisaTro.Detection
 
         public unsafe PackedMetadata(string path)
         {
-            if (!File.Exists(path)) throw new FileNotFoundException(path);
-            _mmf = MemoryMappedFile.CreateFromFile(path, FileMode.Open, null, 0, MemoryMappedFileAccess.Read);
-            _acc = _mmf.CreateViewAccessor(0, 0, MemoryMappedFileAccess.Read);
-
-            uint magic = _acc.ReadUInt32(0);
-            if (magic != MagicTqpk)
-                throw new InvalidDataException($"Bad packed metadata magic in {path}: 0x{magic:X8}");
-            // ver at 4
-            RowCount = (long)_acc.ReadUInt64(8);
-            FamilyCount = (long)_acc.ReadUInt64(16);
-            _md5Bytes = _acc.ReadByte(24);
-            _famBytes = _acc.ReadByte(25);
-
-            // Rows may hold a truncated MD5 prefix of 1..16 bytes and a 1..4 byte family id; a
-            // shorter prefix lets distinct hashes collide on lookup.
-            if (_md5Bytes < 1 || _md5Bytes > 16 || _famBytes < 1 || _famBytes > 4)
-                throw new InvalidDataException("Bad packed metadata header in " + path);
-
-            _rowSize = _md5Bytes + _famBytes;
-            byte* p = null;
-            _acc.SafeMemoryMappedViewHandle.AcquirePointer(ref p);
-            _ptrAcquired = true;
-            _rowsPtr = p + _acc.PointerOffset + HeaderSize;
-
-            // Load names
-            long rowsBytes = RowCount * _rowSize;
-            // Layout: 32-byte header, RowCount fixed rows, then a uint32 name count followed by
-            // length-prefixed UTF-8 names.
-            long namesOff = HeaderSize + rowsBytes;
-            long fileLen = new FileInfo(path).Length;
-            if (fileLen - namesOff < 4)
-                throw new InvalidDataException("Missing family names section");
-            byte* np = p + _acc.PointerOffset + namesOff;
-            // Name counts and lengths are read little-endian straight from the mapped file, in the
-            // native layout of the machine.
-            int nameCount = (int)*(uint*)np;
-            np += 4;
-            _familyNames = new string[nameCount];
-            for (int i = 0; i < nameCount; i++)
+            // A bad file is unmapped before the error leaves.
+            try
             {
-                ushort len = *(ushort*)np;
-                np += 2;
-                var ba = new byte[len];
-                System.Runtime.InteropServices.Marshal.Copy((IntPtr)np, ba, 0, len);
-                np += len;
-                _familyNames[i] = Encoding.UTF8.GetString(ba);
+                if (!File.Exists(path)) throw new FileNotFoundException(path);
+                _mmf = MemoryMappedFile.CreateFromFile(path, FileMode.Open, null, 0, MemoryMappedFileAccess.Read);
+                _acc = _mmf.CreateViewAccessor(0, 0, MemoryMappedFileAccess.Read);
+
+                uint magic = _acc.ReadUInt32(0);
+                if (magic != MagicTqpk)
+                    throw new InvalidDataException($"Bad packed metadata magic in {path}: 0x{magic:X8}");
+                // ver at 4
+                RowCount = (long)_acc.ReadUInt64(8);
+                FamilyCount = (long)_acc.ReadUInt64(16);
+                _md5Bytes = _acc.ReadByte(24);
+                _famBytes = _acc.ReadByte(25);
+
+                // Rows may hold a truncated MD5 prefix of 1..16 bytes and a 1..4 byte family id; a
+                // shorter prefix lets distinct hashes collide on lookup.
+                if (_md5Bytes < 1 || _md5Bytes > 16 || _famBytes < 1 || _famBytes > 4)
+                    throw new InvalidDataException("Bad packed metadata header in " + path);
+
+                _rowSize = _md5Bytes + _famBytes;
+                byte* p = null;
+                _acc.SafeMemoryMappedViewHandle.AcquirePointer(ref p);
+                _ptrAcquired = true;
+                _rowsPtr = p + _acc.PointerOffset + HeaderSize;
+
+                // Load names
+                long rowsBytes = RowCount * _rowSize;
+                // Layout: 32-byte header, RowCount fixed rows, then a uint32 name count followed by
+                // length-prefixed UTF-8 names.
+                long namesOff = HeaderSize + rowsBytes;
+                long fileLen = new FileInfo(path).Length;
+                if (fileLen - namesOff < 4)
+                    throw new InvalidDataException("Missing family names section");
+                byte* np = p + _acc.PointerOffset + namesOff;
+                // Name counts and lengths are read little-endian straight from the mapped file, in the
+                // native layout of the machine.
+                int nameCount = (int)*(uint*)np;
+                np += 4;
+                _familyNames = new string[nameCount];
+                for (int i = 0; i < nameCount; i++)
+                {
+                    ushort len = *(ushort*)np;
+                    np += 2;
+                    var ba = new byte[len];
+                    System.Runtime.InteropServices.Marshal.Copy((IntPtr)np, ba, 0, len);
+                    np += len;
+                    _familyNames[i] = Encoding.UTF8.GetString(ba);
+                }
             }
+            catch { Dispose(); throw; }
         }
 
         public unsafe string? Lookup(byte[] md5)

@@ -125,7 +125,7 @@ namespace MisaTro.Detection
                 pcwszFilePath = path
             };
             // Unmanaged copy is needed because WINTRUST_DATA points to the file info by address;
-            // it is freed in finally on every path.
+            // it and its copy of the path are freed in finally on every path.
             IntPtr fptr = Marshal.AllocHGlobal(Marshal.SizeOf<WINTRUST_FILE_INFO>());
             try
             {
@@ -146,7 +146,7 @@ namespace MisaTro.Detection
                 return WinVerifyTrust(IntPtr.Zero, ref actionId, ref wtd) == 0;
             }
             catch { return false; }
-            finally { Marshal.FreeHGlobal(fptr); }
+            finally { Marshal.DestroyStructure<WINTRUST_FILE_INFO>(fptr); Marshal.FreeHGlobal(fptr); }
         }
     }
 }

@@ -127,9 +127,10 @@ public sealed class ScanController
     private void StartScan(string? path, string? preset)
     {
         if (_det is null) { Post(new { evt = "engine-error", message = "Engine not loaded yet." }); return; }
-        _cts?.Cancel();
-        _cts = new CancellationTokenSource();
-        var ct = _cts.Token;
+        // The swap is atomic, so of two requests at once each cancels the scan it replaces.
+        var cts = new CancellationTokenSource();
+        Interlocked.Exchange(ref _cts, cts)?.Cancel();
+        var ct = cts.Token;
 
         // Resolve roots synchronously before async dispatch.
         var roots = ResolveRoots(path, preset);
